@@ -1,0 +1,8 @@
+using System.Collections.Generic;
+
+namespace FENVOZO.Mvc;
+
+public class IpFilterOptions
+{
+    public Dictionary<string, List<string>> AllowedIps { get; set; }
+}
