@@ -3,9 +3,9 @@ using Microsoft.AspNetCore.Mvc.ModelBinding.Metadata;
 namespace FENVOZO.Mvc;
 
 [AttributeUsage(AttributeTargets.Interface | AttributeTargets.Class | AttributeTargets.Property, AllowMultiple = true)]
-public sealed class AdditionalMetadataAttribute : Attribute {
-    public string Name { get; private set; } = null!;
-    public object Value { get; private set; } = null!;
+public sealed class AdditionalMetadataAttribute(string name, object value) : Attribute {
+    public string Name { get; private set; } = name;
+    public object Value { get; private set; } = value;
 }
 
 /// <summary>

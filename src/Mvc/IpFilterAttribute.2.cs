@@ -18,7 +18,7 @@ namespace FENVOZO.Mvc
             var o = context.HttpContext.RequestServices.GetService<IOptions<IpFilterOptions>>().Value;
             var ip = context.HttpContext.ClientIpAddress().ToString();
 
-            if (o is null || o.AllowedIps?.Any() != true || string.IsNullOrEmpty(ip) || o.AllowedIps.Contains(ip))
+            if (o is null || o.AllowedIps?.Any() != true || string.IsNullOrEmpty(ip) || o.AllowedIps.Values.Any(x => x.Contains(ip)))
                 return;
 
             context.Result = new ObjectResult(ip + " is not in an allowed IP's list") { StatusCode = StatusCodes.Status403Forbidden };

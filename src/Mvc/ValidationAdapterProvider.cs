@@ -50,7 +50,9 @@ namespace FENVOZO.Mvc
             {
                 SetError(attribute, nameof(Resources.ValidationMessages.Range));
             }
-            return adapter;
+            // Made again after SetError: the Compare adapter copies the attribute's message when it
+            // is made.
+            return new ValidationAttributeAdapterProvider().GetAttributeAdapter(attribute, stringLocalizer);
         }
 
         private void SetError(ValidationAttribute attribute, string resource)

@@ -1,0 +1,8 @@
+namespace FENVOZO.Entities;
+
+public interface IEntity;
+
+public interface IEntity<TId> : IEntity
+{
+    TId Id { get; }
+}

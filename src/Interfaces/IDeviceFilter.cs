@@ -1,0 +1,6 @@
+namespace FENVOZO.Interfaces;
+
+public interface IDeviceFilter
+{
+    Task<bool> Exists(Guid deviceId);
+}

@@ -1,0 +1,8 @@
+namespace FENVOZO.Models;
+
+public enum PlatformTypes
+{
+    Unknown,
+    Android,
+    iOS,
+}
