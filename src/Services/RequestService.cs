@@ -25,6 +25,6 @@ public class RequestService(HttpClient httpClient) : IRequestService
         using var message = new HttpRequestMessage(new HttpMethod(request.Method), QueryHelpers.AddQueryString(request.Url, query));
         using var response = await httpClient.SendAsync(message);
         response.EnsureSuccessStatusCode();
-        return JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync());
+        return JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync())!;
     }
 }
