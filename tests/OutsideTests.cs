@@ -54,6 +54,7 @@ public class OutsideTests(ExampleFactory factory) : IClassFixture<ExampleFactory
     public async Task LogMessageHandler_SavesTheOutgoingCall()
     {
         var messages = factory.Service<LogMessages>();
+        messages.Clear();
         await Get("/api/geocode?address=Madrid");
 
         var call = Assert.Single(messages, x => x.Url.StartsWith("https://maps.googleapis.com/"));
