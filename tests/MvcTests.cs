@@ -71,7 +71,7 @@ public class MvcTests(ExampleFactory factory) : IClassFixture<ExampleFactory>
 
         Assert.Contains(@"disabled=""disabled"" id=""Id""", html);
         Assert.Contains(@"<option selected=""selected"" value=""Tool"">Tool</option>", html);
-        Assert.Contains(@"value=""04.01.2026""", html);
+        Assert.Contains(@"type=""text"" value=""04.01.2026""", html);
         Assert.Contains(@"name=""Tags"" value=""B"" checked=""checked""", html);
         Assert.Contains(@"name=""Notes[0]"" value=""Note 3""", html);
         Assert.Contains(@"data-val-equalto=""CodeConfirm must be the same as Code.""", html);
