@@ -1,19 +1,31 @@
 using System.Net;
+using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using FENVOZO.Api;
+using FENVOZO.Example.Models;
 using FENVOZO.Example.Services;
 using FENVOZO.Interfaces;
 using FENVOZO.Mvc;
+using FENVOZO.Services;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
+using Microsoft.AspNetCore.Session;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
+using Microsoft.OpenApi;
 using Newtonsoft.Json.Linq;
+using Swashbuckle.AspNetCore.SwaggerGen;
 
 namespace FENVOZO.Tests;
+
+public class KindChoice
+{
+    public Kinds? Kind { get; set; }
+}
 
 public class ApiTests(ExampleFactory factory) : IClassFixture<ExampleFactory>
 {
@@ -167,6 +179,18 @@ public class ApiTests(ExampleFactory factory) : IClassFixture<ExampleFactory>
     }
 
     [Fact]
+    public async Task UseLog_GivesTheBodyBackWhenTheRequestFails()
+    {
+        var http = factory.ActionContext(x => x.Request.Path = "/api/fails").HttpContext;
+        var body = http.Response.Body;
+        var log = new LogMiddleware(_ => throw new InvalidOperationException());
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => log.Invoke(http, factory.Service<ILogService>(),
+            TimeProvider.System, factory.Service<IOptions<ApiLogOptions>>()));
+        Assert.Same(body, http.Response.Body);
+    }
+
+    [Fact]
     public async Task Swagger_NeedsCredentials_AndDescribesHeadersAndEnums()
     {
         var client = factory.CreateClient();
@@ -181,6 +205,13 @@ public class ApiTests(ExampleFactory factory) : IClassFixture<ExampleFactory>
         Assert.Equal("0 = Unknown, 1 = Android, 2 = iOS", (string?)schemas["PlatformTypes"]!["description"]);
         Assert.Equal("integer", (string?)schemas["DeviceAnswer"]!["properties"]!["ifModifiedSince"]!["type"]);
         Assert.NotNull(document["paths"]!["/api/login"]!["post"]!["requestBody"]!["content"]!["multipart/form-data"]);
+
+        var repository = new SchemaRepository();
+        factory.Service<ISchemaGenerator>().GenerateSchema(typeof(KindChoice), repository);
+        var openApi31 = new OpenApiDocument { Components = new() { Schemas = repository.Schemas } };
+        var kind = JObject.Parse(await openApi31.SerializeAsJsonAsync(OpenApiSpecVersion.OpenApi3_1))["components"]!["schemas"]!["KindChoice"]!["properties"]!["kind"]!;
+        Assert.Null(kind["type"]);
+        Assert.Equal(["null", "#/components/schemas/Kinds"], kind["oneOf"]!.Select(x => (string?)x["type"] ?? (string?)x["$ref"]));
     }
 
     [Fact]
@@ -203,6 +234,32 @@ public class ApiTests(ExampleFactory factory) : IClassFixture<ExampleFactory>
     }
 
     [Fact]
+    public async Task WebSockets_CloseOnceWithTheErrorThatEndedTheConnection()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        using var tcp = new TcpClient();
+        await tcp.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+        using var accepted = await listener.AcceptTcpClientAsync();
+        var socket = WebSocket.CreateFromStream(accepted.GetStream(), new WebSocketCreationOptions { IsServer = true });
+        using var client = WebSocket.CreateFromStream(tcp.GetStream(), new WebSocketCreationOptions());
+        var manager = factory.Service<FENVOZO.WebSockets.WebSocketManager>();
+        var handler = factory.Service<ChatHandler>();
+        await handler.OnConnected(socket);
+
+        var closing = handler.OnDisconnected(socket, new InvalidOperationException(new string('x', 200)));
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+        var result = await client.ReceiveAsync(new byte[64], timeout.Token);
+        Assert.Equal(WebSocketCloseStatus.InternalServerError, result.CloseStatus);
+        Assert.StartsWith("Closed by exception: xxx", result.CloseStatusDescription);
+        await client.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, default);
+        await closing;
+
+        await handler.OnDisconnected(socket);
+        Assert.DoesNotContain(socket, manager.Sockets.Values);
+    }
+
+    [Fact]
     public void Start_FailsWithoutSwaggerCredentials()
     {
         using var broken = factory.WithWebHostBuilder(builder => builder.UseSetting("SwaggerPassword", ""));
@@ -219,5 +276,19 @@ public class ApiTests(ExampleFactory factory) : IClassFixture<ExampleFactory>
 
         await Assert.ThrowsAsync<InvalidOperationException>(() =>
             scopes.RunInScope<IContextService, int>(_ => throw new InvalidOperationException()));
+    }
+
+    [Fact]
+    public void ContextService_KeepsAndClearsSessionValues()
+    {
+        var http = new DefaultHttpContext();
+        var session = factory.Service<ISessionStore>().Create("test", TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(1), () => true, true);
+        http.Features.Set<ISessionFeature>(new SessionFeature { Session = session });
+        var context = new ContextService(factory.Service<ISerializer>(), new HttpContextAccessor { HttpContext = http });
+
+        Assert.True(context.SetSession("page", 3));
+        Assert.Equal(3, context.GetSession<int>("page"));
+        Assert.True(context.SetSession<int?>("page", null));
+        Assert.Null(context.GetSession("page"));
     }
 }

@@ -56,7 +56,7 @@ public class MvcTests(ExampleFactory factory) : IClassFixture<ExampleFactory>
         var html = await factory.CreateClient().GetStringAsync("/");
 
         Assert.Contains(@"<a class=""nav-link active"" href=""/"">", html);
-        Assert.Contains(@"<a class=""selected"" href=""/"">All items</a>", html);
+        Assert.Contains(@"<a class=""selected"" href=""/?page=1"">All items</a>", html);
         Assert.Contains(@"<source srcset=""/images/item-1.jpg"" type=""image/jpeg"" /><source srcset=""/images/item-1.webp"" type=""image/webp"" />", html);
         Assert.Contains(@"src=""/images/item-1.avif""", html);
         Assert.Contains("<td>02.01.2026</td>", html);
@@ -75,6 +75,7 @@ public class MvcTests(ExampleFactory factory) : IClassFixture<ExampleFactory>
         Assert.Contains(@"name=""Tags"" value=""B"" checked=""checked""", html);
         Assert.Contains(@"name=""Notes[0]"" value=""Note 3""", html);
         Assert.Contains(@"data-val-equalto=""CodeConfirm must be the same as Code.""", html);
+        Assert.Contains(@"<a href=""/?page=1"">All items</a>", html);
     }
 
     [Fact]

@@ -10,6 +10,8 @@ using Google.Apis.Auth.OAuth2;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Options;
 using Newtonsoft.Json.Linq;
+using MessageVersion = System.ServiceModel.Channels.MessageVersion;
+using SoapMessage = System.ServiceModel.Channels.Message;
 
 namespace FENVOZO.Tests;
 
@@ -183,5 +185,29 @@ public class OutsideTests(ExampleFactory factory) : IClassFixture<ExampleFactory
         Assert.Contains("<text>ping</text>", call.Request);
         Assert.Contains("<EchoResult>ping</EchoResult>", call.Response);
         Assert.Equal(200, call.StatusCode);
+    }
+
+    [Fact]
+    public void LogWcfMessageHandler_KeepsOverlappingCallsApart()
+    {
+        var messages = factory.Service<LogMessages>();
+        messages.Clear();
+        var handler = new LogWcfMessageHandler(factory.Service<ILogService>(), TimeProvider.System, factory.Service<IOptions<ApiLogOptions>>());
+
+        var first = SoapMessage.CreateMessage(MessageVersion.Soap11, "http://tempuri.org/IEchoService/Echo", "first");
+        var second = SoapMessage.CreateMessage(MessageVersion.Soap11, "http://tempuri.org/IEchoService/Echo", "second");
+        var firstState = handler.BeforeSendRequest(ref first, null!);
+        var secondState = handler.BeforeSendRequest(ref second, null!);
+        var firstReply = SoapMessage.CreateMessage(MessageVersion.Soap11, "reply", "first answer");
+        var secondReply = SoapMessage.CreateMessage(MessageVersion.Soap11, "reply", "second answer");
+        handler.AfterReceiveReply(ref firstReply, firstState!);
+        handler.AfterReceiveReply(ref secondReply, secondState!);
+
+        var saved = messages.ToList();
+        Assert.Equal(2, saved.Count);
+        Assert.Contains(">first<", saved[0].Request);
+        Assert.Contains(">first answer<", saved[0].Response);
+        Assert.Contains(">second<", saved[1].Request);
+        Assert.Contains(">second answer<", saved[1].Response);
     }
 }

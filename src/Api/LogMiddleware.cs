@@ -52,18 +52,24 @@ public class LogMiddleware
             var originalResponseBodyReference = context.Response.Body;
             context.Response.Body = responseBodyStream;
 
-            // An exception from the pipeline skips restoring the original body stream and nothing
-            // is saved for that request.
-            await _next(context);
+            // An exception from the pipeline still restores the original body stream, so error
+            // handlers can write to it; nothing is saved for that request.
+            try
+            {
+                await _next(context);
 
-            message.End = timeProvider.GetUtcNow();
-            message.Response = await FormatResponse(context.Response);
-            message.StatusCode = context.Response.StatusCode;
+                message.End = timeProvider.GetUtcNow();
+                message.Response = await FormatResponse(context.Response);
+                message.StatusCode = context.Response.StatusCode;
 
-            // Copying back must precede restoring the stream, otherwise the client receives an
-            // empty body.
-            await responseBodyStream.CopyToAsync(originalResponseBodyReference);
-            context.Response.Body = originalResponseBodyReference;
+                // Copying back must precede restoring the stream, otherwise the client receives an
+                // empty body.
+                await responseBodyStream.CopyToAsync(originalResponseBodyReference);
+            }
+            finally
+            {
+                context.Response.Body = originalResponseBodyReference;
+            }
         }
 
         // Headers are appended after the pipeline so response headers set downstream are included;

@@ -19,10 +19,9 @@ public class LogWcfMessageHandler : IEndpointBehavior, IClientMessageInspector, 
     private readonly string? _schemeUrl;
 
     /// <summary>
-    /// Per-call state lives in fields, so one instance tracks a single call at a time; concurrent
-    /// calls on a shared instance overwrite each other.
+    /// Each call's log message travels as its correlation state, so concurrent calls on a shared
+    /// instance keep their own; the operation name is still held for one call at a time.
     /// </summary>
-    private LogMessage? _logMessage;
     private string? _url;
     private string? _operation;
     private string? _contract;
@@ -62,7 +61,7 @@ public class LogWcfMessageHandler : IEndpointBehavior, IClientMessageInspector, 
     public void AfterReceiveReply(ref Message reply, object correlationState)
     {
         // Null means BeforeSendRequest skipped this call because Check rejected its URL.
-        if (_logMessage is null)
+        if (correlationState is not LogMessage logMessage)
             return;
 
         if (reply is not null)
@@ -71,34 +70,32 @@ public class LogWcfMessageHandler : IEndpointBehavior, IClientMessageInspector, 
             {
                 // Status stays zero when no HTTP response property is attached, as with non-HTTP
                 // bindings.
-                _logMessage.StatusCode = (int)((reply.Properties[HttpResponseMessageProperty.Name] as HttpResponseMessageProperty)?.StatusCode ?? 0);
+                logMessage.StatusCode = (int)((reply.Properties[HttpResponseMessageProperty.Name] as HttpResponseMessageProperty)?.StatusCode ?? 0);
             }
 
-            _logMessage.Response = reply.ToString();
+            logMessage.Response = reply.ToString();
             if (_config.ApiLogHeaders)
             {
-                _logMessage.Response += Environment.NewLine + string.Join(Environment.NewLine, reply.Headers);
+                logMessage.Response += Environment.NewLine + string.Join(Environment.NewLine, reply.Headers);
             }
         }
         else if (correlationState is Exception exception)
         {
-            _logMessage.Response = exception.ToString();
+            logMessage.Response = exception.ToString();
         }
 
-        _logMessage.End = _timeProvider.GetUtcNow();
+        logMessage.End = _timeProvider.GetUtcNow();
 
         // The interface method is synchronous, so the save is run on the thread pool and blocked
         // on until it finishes.
         Task.Run(async () =>
         {
-            await _log.Save(_logMessage);
+            await _log.Save(logMessage);
         }).Wait();
     }
 
     public object? BeforeSendRequest(ref Message request, IClientChannel channel)
     {
-        _logMessage = null;
-
         string? url = !string.IsNullOrWhiteSpace(request.Headers.Action)
             ? request.Headers.Action.Replace(_schemeUrl ?? "http://tempuri.org", _url)
             : !string.IsNullOrWhiteSpace(_operation) && !string.IsNullOrWhiteSpace(_contract)
@@ -106,9 +103,9 @@ public class LogWcfMessageHandler : IEndpointBehavior, IClientMessageInspector, 
                 : _url;
 
         if (!_log.Check(url ?? string.Empty))
-            return request;
+            return null;
 
-        _logMessage = new LogMessage
+        var logMessage = new LogMessage
         {
             Url = url ?? string.Empty,
             Start = _timeProvider.GetUtcNow(),
@@ -117,12 +114,10 @@ public class LogWcfMessageHandler : IEndpointBehavior, IClientMessageInspector, 
 
         if (_config.ApiLogHeaders)
         {
-            _logMessage.Request += Environment.NewLine + string.Join(Environment.NewLine, request.Headers);
+            logMessage.Request += Environment.NewLine + string.Join(Environment.NewLine, request.Headers);
         }
 
-        // The message is returned as correlation state, so AfterReceiveReply never receives an
-        // exception through it.
-        return request;
+        return logMessage;
     }
 
     public void AfterCall(string operationName, object?[]? outputs, object returnValue, object correlationState)

@@ -368,7 +368,7 @@ namespace FENVOZO.Mvc
             if (htmlHelper.IsCurrentAction(actionName, controllerName, ignoreAction))
                 return htmlHelper.ActionLink(linkText, actionName, controllerName, routeValues: routeValues, htmlAttributes: new { @class = "selected" });
             else
-                return htmlHelper.ActionLink(linkText, actionName, controllerName);
+                return htmlHelper.ActionLink(linkText, actionName, controllerName, routeValues: routeValues);
         }
         public static MvcTag BeginMenuLink(
             this IHtmlHelper htmlHelper,
@@ -964,7 +964,7 @@ namespace FENVOZO.Mvc
                 }
                 switch (_param.Page)
                 {
-                    case var _ when _param.Page == _param.PagesCount - 1:
+                    case var _ when _param.Page == _param.PagesCount:
                         return WrapInListItem(a, "PagedList-skipToLast", "disabled");
                     default:
                         a.Attributes["href"] = _generatePageUrl(pageNumber);

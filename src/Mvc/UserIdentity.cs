@@ -32,8 +32,8 @@ namespace FENVOZO.Mvc
       if (int.TryParse(principal.FindFirstValue(ClaimTypes.NameIdentifier), out int id))
         Id = id;
 
-      Name = principal.FindFirstValue(ClaimTypes.Name);
-      Role = principal.FindFirstValue(ClaimTypes.Role);
+      Name = principal.FindFirstValue(ClaimTypes.Name) ?? string.Empty;
+      Role = principal.FindFirstValue(ClaimTypes.Role) ?? string.Empty;
     }
 
     public int Id { get; set; }

@@ -70,8 +70,13 @@ public class ContextService(ISerializer serializer, IHttpContextAccessor httpCon
             return false;
         }
 
-        // A null value is passed through as is; any null handling is left to the session store.
-        httpContextAccessor.HttpContext.Session.SetString(key, value!);
+        // A null value removes the key, so GetSession reads null back.
+        if (value == null) {
+            httpContextAccessor.HttpContext.Session.Remove(key);
+            return true;
+        }
+
+        httpContextAccessor.HttpContext.Session.SetString(key, value);
         return true;
     }
 

@@ -83,7 +83,7 @@ public partial class FcmService
             for (var i = 0; i < tokens.Count; i += MessageBatchSize)
             {
                 // The caller's message is reused for each batch: Tokens is overwritten with at
-                // most 500 entries per call, and after the loop it holds only the last batch.
+                // most 500 entries per call, and the full list is put back after the loop.
                 message.Tokens = [.. tokens.Skip(i).Take(MessageBatchSize)];
 
                 var result = await FirebaseMessaging.DefaultInstance.SendEachForMulticastAsync(message, test);
@@ -93,6 +93,7 @@ public partial class FcmService
                     LogResults(id, message.Tokens, result.Responses);
                 }
             }
+            message.Tokens = tokens;
         }
         catch (Exception ex)
         {

@@ -36,9 +36,9 @@ public class SwaggerAuthMiddleware(RequestDelegate next)
 
         try
         {
-            // Skips "Basic " (scheme plus one space) and decodes "login:password"; a password
-            // containing ':' yields three parts and fails.
-            var credentials = Encoding.UTF8.GetString(Convert.FromBase64String(authHeader[(Scheme.Length + 1)..])).Split(':');
+            // Skips "Basic " (scheme plus one space) and decodes "login:password"; only the first
+            // ':' splits, so a password may contain ':'.
+            var credentials = Encoding.UTF8.GetString(Convert.FromBase64String(authHeader[(Scheme.Length + 1)..])).Split(':', 2);
             return credentials.Length == 2 && credentials[0] == options.SwaggerLogin && credentials[1] == options.SwaggerPassword;
         }
         catch

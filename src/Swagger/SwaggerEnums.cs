@@ -6,7 +6,7 @@ using Swashbuckle.AspNetCore.SwaggerGen;
 namespace FENVOZO.Swagger;
 
 /// <summary>
-/// Writes enum values into descriptions and wraps nullable enum properties in an allOf schema.
+/// Writes enum values into descriptions and wraps nullable enum properties in a oneOf schema with null.
 /// </summary>
 public class SwaggerEnums : ISchemaFilter
 {
@@ -34,9 +34,8 @@ public class SwaggerEnums : ISchemaFilter
                 System.Reflection.BindingFlags.IgnoreCase).FirstOrDefault();
             if (memberInfo == null)
             {
-                // Leaves the whole loop at the first unmatched property; later properties are not
-                // processed.
-                return;
+                // An unmatched property is skipped; later properties are still processed.
+                continue;
             }
 
             var memberType = memberInfo.GetMemberType();
@@ -45,14 +44,13 @@ public class SwaggerEnums : ISchemaFilter
                 var underlyingType = Nullable.GetUnderlyingType(memberType);
                 if (underlyingType is { IsEnum: true })
                 {
-                    // Wrapping in AllOf keeps the enum reference while the outer schema carries
-                    // the nullable type.
+                    // Wrapping in OneOf keeps the enum reference beside a null schema, so a value
+                    // is either null or one of the enum's.
                     var referenceSchema = new OpenApiSchema
                     {
-                        AllOf = [schemaProperties.Value]
+                        OneOf = [new OpenApiSchema { Type = JsonSchemaType.Null }, schemaProperties.Value]
                     };
-                    referenceSchema.Type = JsonSchemaType.Null;
-                    
+
                     // Replacing the value of an existing key while enumerating the same dictionary
                     // may throw on some implementations.
                     openApiSchema.Properties[schemaProperties.Key] = referenceSchema;

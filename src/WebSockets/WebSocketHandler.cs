@@ -45,21 +45,33 @@ public abstract class WebSocketHandler
             _logger.LogError(ex, "WebSocket Exception");
         }
 
-        // The client already sent its close frame, so only our half of the handshake is sent.
-        if (socket.State == WebSocketState.CloseReceived)
+        try
         {
-            await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "Receive close from Client", CancellationToken.None);
+            // The client already sent its close frame, so only our half of the handshake is sent.
+            if (socket.State == WebSocketState.CloseReceived)
+            {
+                await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "Receive close from Client", CancellationToken.None);
+            }
+            else if (socket.State == WebSocketState.Open && ex == null)
+            {
+                await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "Normal close by Server", CancellationToken.None);
+            }
+            else if (socket.State == WebSocketState.Open && ex != null)
+            {
+                // A close reason holds at most 123 UTF-8 bytes.
+                var reason = $@"Closed by exception: {ex.Message}";
+                reason = reason[..Math.Min(reason.Length, 123)];
+                while (Encoding.UTF8.GetByteCount(reason) > 123)
+                {
+                    reason = reason[..^1];
+                }
+                await socket.CloseAsync(WebSocketCloseStatus.InternalServerError, reason, CancellationToken.None);
+            }
         }
-        else if (socket.State == WebSocketState.Open && ex == null)
+        finally
         {
-            await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "Normal close by Server", CancellationToken.None);
+            socket.Dispose();
         }
-        else if (socket.State == WebSocketState.Open && ex != null)
-        {
-            await socket.CloseAsync(WebSocketCloseStatus.InternalServerError, $@"Closed by exception: {ex.Message}", CancellationToken.None);
-        }
-
-        socket.Dispose();
     }
 
     public async Task SendMessageAsync(WebSocket socket, string message)

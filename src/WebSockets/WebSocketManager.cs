@@ -34,7 +34,10 @@ public class WebSocketManager
 
     public virtual Task RemoveSocket(WebSocket socket)
     {
-        Sockets.TryRemove(GetId(socket), out _);
+        if (GetId(socket) is { } id)
+        {
+            Sockets.TryRemove(id, out _);
+        }
         return Task.CompletedTask;
     }
 
