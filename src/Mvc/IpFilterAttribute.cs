@@ -37,7 +37,7 @@ public class IpFilterAttribute<T> : Attribute, IAsyncActionFilter where T : Enum
             return;
         }
 
-        context.Result = new ObjectResult($"{userIp} is not in an allowed IP's list") { StatusCode = 403 };
+        context.Result = new ObjectResult($"{userIp} is not in an allowed IP's list") { StatusCode = StatusCodes.Status403Forbidden };
     }
 
     private List<IPNetwork> GetIps(ActionExecutingContext context)

@@ -15,10 +15,10 @@ namespace FENVOZO.Mvc
     {
         public void OnActionExecuting(ActionExecutingContext context)
         {
-            var o = context.HttpContext.RequestServices.GetService<IOptions<IpFilterOptions>>().Value;
+            var ipFilter = context.HttpContext.RequestServices.GetService<IOptions<IpFilterOptions>>().Value;
             var ip = context.HttpContext.ClientIpAddress().ToString();
 
-            if (o is null || o.AllowedIps?.Any() != true || string.IsNullOrEmpty(ip) || o.AllowedIps.Values.Any(x => x.Contains(ip)))
+            if (ipFilter is null || ipFilter.AllowedIps?.Any() != true || string.IsNullOrEmpty(ip) || ipFilter.AllowedIps.Values.Any(x => x.Contains(ip)))
                 return;
 
             context.Result = new ObjectResult(ip + " is not in an allowed IP's list") { StatusCode = StatusCodes.Status403Forbidden };
