@@ -20,9 +20,9 @@ public class InvariantDateTimeModelBinder : ModelBinder
                 [bindingContext.ModelMetadata.DisplayFormatString?.Replace("{0:", string.Empty).Replace("}", string.Empty) ?? string.Empty, "yyyy-MM-dd"];
 
             if (DateTime.TryParseExact(value.FirstValue, formats, CultureInfo.InvariantCulture, DateTimeStyles.None,
-                    out DateTime dateTimeValue2))
+                    out DateTime dateTimeValue))
             {
-                bindingContext.Result = ModelBindingResult.Success(dateTimeValue2);
+                bindingContext.Result = ModelBindingResult.Success(dateTimeValue);
                 return;
             }
 

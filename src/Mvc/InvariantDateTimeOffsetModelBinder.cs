@@ -20,9 +20,9 @@ public class InvariantDateTimeOffsetModelBinder : ModelBinder
                 [ bindingContext.ModelMetadata.DisplayFormatString?.Replace("{0:", string.Empty).Replace("}", string.Empty) ?? string.Empty, "yyyy-MM-dd" ];
 
             if (DateTimeOffset.TryParseExact(value.FirstValue, formats, CultureInfo.InvariantCulture, DateTimeStyles.None,
-                    out DateTimeOffset dateTimeValue2))
+                    out DateTimeOffset dateTimeValue))
             {
-                bindingContext.Result = ModelBindingResult.Success(dateTimeValue2);
+                bindingContext.Result = ModelBindingResult.Success(dateTimeValue);
                 return;
             }
 

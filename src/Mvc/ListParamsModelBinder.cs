@@ -40,27 +40,27 @@ public class ListParamsModelBinder<T> : IModelBinder where T : class
         string key = listParams.Key ?? httpContext.GetRouteData().Values["controller"]?.ToString() + "." + httpContext.GetRouteData().Values["action"]?.ToString();
         // On a first visit the session holds nothing for this key; Update then receives whatever
         // FromString returns for that.
-        ListParams<T> session2 = serializer.FromString(httpContext.Session.GetString(key), listParams.GetType()) as ListParams<T>;
+        ListParams<T> savedParams = serializer.FromString(httpContext.Session.GetString(key), listParams.GetType()) as ListParams<T>;
 
         // The POST flag tells Update whether the request came from a submitted form or a plain
         // GET.
-        listParams.Update(session2, httpContext.Request.Method == "POST");
+        listParams.Update(savedParams, httpContext.Request.Method == "POST");
         // The merged result is saved back on every bind, so the next request starts from it.
         httpContext.Session.SetString(key, serializer.ToString(listParams));
     }
 
     public static IModelBinder TryCreate(ModelBinderProviderContext context)
     {
-        Type type2 = FindGenericType(context.Metadata.ModelType, typeof(ListParams<>));
-        if (type2 == null)
+        Type listParamsType = FindGenericType(context.Metadata.ModelType, typeof(ListParams<>));
+        if (listParamsType == null)
         {
             return null;
         }
 
         // The binder is built for the ListParams<> type argument found on the model type, not for
         // object.
-        Type type = typeof(ListParamsModelBinder<>).MakeGenericType(type2.GetGenericArguments());
-        return Activator.CreateInstance(type, new ComplexObjectModelBinderProvider().GetBinder(context)) as IModelBinder;
+        Type binderType = typeof(ListParamsModelBinder<>).MakeGenericType(listParamsType.GetGenericArguments());
+        return Activator.CreateInstance(binderType, new ComplexObjectModelBinderProvider().GetBinder(context)) as IModelBinder;
     }
 
     /// <summary>
@@ -74,7 +74,7 @@ public class ListParamsModelBinder<T> : IModelBinder where T : class
             return givenType;
         }
 
-        Type type = givenType.GetInterfaces().FirstOrDefault((Type x) => x.IsGenericType && x.GetGenericTypeDefinition() == genericType);
+        Type type = givenType.GetInterfaces().FirstOrDefault(x => x.IsGenericType && x.GetGenericTypeDefinition() == genericType);
         if (type != null)
         {
             return type;
