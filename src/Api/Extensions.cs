@@ -14,22 +14,22 @@ public static class DeviceInfoExtensions
 {
     public static DeviceInfo DeviceInfo(this IHeaderDictionary headers)
     {
-        var lst = new List<ProductInfoHeaderValue>();
+        var products = new List<ProductInfoHeaderValue>();
 
         var ua = headers.UserAgent();
         // Splits a user agent such as "App/1.2 (iOS 17)" at the first " (", into a product and a
         // comment.
-        int p = !string.IsNullOrEmpty(ua) ? ua.IndexOf(" (") : 0;
+        int commentStart = !string.IsNullOrEmpty(ua) ? ua.IndexOf(" (") : 0;
         // With no " (", or with it at the start, no parts are added and Create gets an empty list.
-        if (p > 0)
+        if (commentStart > 0)
         {
-            ProductInfoHeaderValue v;
-            if (ProductInfoHeaderValue.TryParse(ua[0..p], out v)) lst.Add(v);
+            ProductInfoHeaderValue product;
+            if (ProductInfoHeaderValue.TryParse(ua[0..commentStart], out product)) products.Add(product);
             // Keeps the space-stripped comment from "(" onward.
-            if (ProductInfoHeaderValue.TryParse(ua[(p + 1)..], out v)) lst.Add(v);
+            if (ProductInfoHeaderValue.TryParse(ua[(commentStart + 1)..], out product)) products.Add(product);
         }
 
-        return Models.DeviceInfo.Create(lst);
+        return Models.DeviceInfo.Create(products);
     }
 
     public static Guid DeviceId(this IHeaderDictionary headers)

@@ -17,12 +17,12 @@ namespace FENVOZO.Api
         /// </summary>
         public string FindName(string type)
         {
-            var lst = Results.Where(x => x.Types.Contains(type));
-            if (!lst.Any())
+            var matches = Results.Where(x => x.Types.Contains(type));
+            if (!matches.Any())
             {
-                lst = Results;
+                matches = Results;
             }
-            return lst
+            return matches
                 .SelectMany(x => x.AddressComponents)
                 .FirstOrDefault(x => x.Types.Contains(type))
                 ?.LongName;
@@ -34,12 +34,12 @@ namespace FENVOZO.Api
 
         public static async Task<Geocoding> Query(IRequestService requestService, GeocodingParams p)
         {
-            var r = new ApiRequest(ApiUrl)
+            var request = new ApiRequest(ApiUrl)
             {
                 Method = "GET",
                 Params = p,
             };
-            return await requestService.Run<Geocoding>(r);
+            return await requestService.Run<Geocoding>(request);
         }
     }
 

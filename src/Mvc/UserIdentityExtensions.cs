@@ -14,12 +14,12 @@ namespace FENVOZO.Mvc
     {
         public static async Task Login(this HttpContext context, UserIdentity user, string scheme, bool isPersistent = true)
         {
-            var i = new ClaimsIdentity(user.Claims(), scheme);
-            var p = new AuthenticationProperties { IsPersistent = isPersistent };
-            var principal = new ClaimsPrincipal(i);
+            var identity = new ClaimsIdentity(user.Claims(), scheme);
+            var properties = new AuthenticationProperties { IsPersistent = isPersistent };
+            var principal = new ClaimsPrincipal(identity);
             // SignInAsync only issues the cookie; without the reassignment below, the rest of this
             // request would still see the anonymous user.
-            await context.SignInAsync(scheme, principal, p);
+            await context.SignInAsync(scheme, principal, properties);
             // important - refresh UserIdentity
             context.User = principal;
         }
@@ -36,8 +36,8 @@ namespace FENVOZO.Mvc
         {
             // Reads the named scheme directly, so it works even when that scheme is not the
             // default one that filled context.User.
-            var r = await context.AuthenticateAsync(scheme);
-            return r.Succeeded ? new UserIdentity(r.Principal) : new UserIdentity();
+            var result = await context.AuthenticateAsync(scheme);
+            return result.Succeeded ? new UserIdentity(result.Principal) : new UserIdentity();
         }
         public static bool IsInRole(this IPrincipal principal, params object[] roles)
         {

@@ -31,6 +31,6 @@ public static class WebSocketMiddlewareExtensions
     {
         // Branches the pipeline, so the socket middleware runs only for requests under the given
         // path.
-        return app.Map(path, (_app) => _app.UseMiddleware<WebSocketMiddleware<T>>());
+        return app.Map(path, branch => branch.UseMiddleware<WebSocketMiddleware<T>>());
     }
 }
