@@ -58,7 +58,7 @@ public class ApiFilterAttribute : Attribute, IActionFilter, IExceptionFilter, We
         {
             var logger = context.HttpContext.RequestServices.GetService<ILogger<ApiFilterAttribute>>();
             logger?.LogError(context.Exception, "Unexpected error occurred. Method: {method}",
-                (context.RouteData.Values["controller"]?.ToString() + "/" + context.RouteData.Values["action"])?.ToString());
+                context.RouteData.Values["controller"]?.ToString() + "/" + context.RouteData.Values["action"]);
         }
 
         var resultProvider = context.HttpContext.RequestServices.GetService<IApiResultProvider>();

@@ -229,10 +229,10 @@ namespace FENVOZO.Mvc
 
             if (plainText)
             {
-                var inputPlacehoder = new TagBuilder("p");
-                inputPlacehoder.AddCssClass("form-control-plaintext");
-                inputPlacehoder.InnerHtml.AppendHtml(content ?? htmlHelper.Display(expr.Name));
-                column.InnerHtml.AppendHtml(inputPlacehoder);
+                var inputPlaceholder = new TagBuilder("p");
+                inputPlaceholder.AddCssClass("form-control-plaintext");
+                inputPlaceholder.InnerHtml.AppendHtml(content ?? htmlHelper.Display(expr.Name));
+                column.InnerHtml.AppendHtml(inputPlaceholder);
             }
             // Editor:
             else if (isCheckBox)
@@ -255,7 +255,7 @@ namespace FENVOZO.Mvc
                     .AppendHtml(htmlHelper.Editor(expr.Name, new { htmlAttributes = attrs }));
             else if (selectList is SelectList)
                 column.InnerHtml
-                    .AppendHtml(htmlHelper.DropDownList(expr.Name, (SelectList)selectList, attrs));
+                    .AppendHtml(htmlHelper.DropDownList(expr.Name, selectList, attrs));
             else
                 column.InnerHtml
                     .AppendHtml(htmlHelper.ListBox(expr.Name, selectList, attrs));
@@ -912,11 +912,10 @@ namespace FENVOZO.Mvc
 
             private TagBuilder Page(int i)
             {
-                var pageNumber = i;
                 // The current page is a span without href, so it is not clickable, and its item
                 // gets "active".
                 var a = (i == _param.Page) ? new TagBuilder("span") : new TagBuilder("a");
-                SetInnerText(a, pageNumber.ToString());
+                SetInnerText(a, i.ToString());
                 foreach (var c in _options.PageClasses ?? Array.Empty<string>())
                 {
                     a.AddCssClass(c);
@@ -926,7 +925,7 @@ namespace FENVOZO.Mvc
                     case true:
                         return WrapInListItem(a, "active");
                     default:
-                        a.Attributes["href"] = _generatePageUrl(pageNumber);
+                        a.Attributes["href"] = _generatePageUrl(i);
                         return WrapInListItem(a);
                 }
             }

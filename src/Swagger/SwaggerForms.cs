@@ -54,7 +54,7 @@ namespace FENVOZO.Swagger
             // Content types from [Consumes] attributes take precedence over the API Explorer's
             // request formats. Distinct matters because ToDictionary throws on a duplicate content
             // type key.
-            var consumesContentTypes = ((IEnumerable<object>)apiDescription.CustomAttributes())
+            var consumesContentTypes = apiDescription.CustomAttributes()
                 .OfType<ConsumesAttribute>()
                 .SelectMany(attr => attr.ContentTypes)
                 .Distinct();
