@@ -25,10 +25,10 @@ public class SwaggerEnums : ISchemaFilter
             return;
         }
 
-        foreach (var schemaProperties in openApiSchema.Properties)
+        foreach (var schemaProperty in openApiSchema.Properties)
         {
             // Schema keys may be camel-cased, so member lookup ignores case.
-            var memberInfo = context.Type.GetMember(schemaProperties.Key,
+            var memberInfo = context.Type.GetMember(schemaProperty.Key,
                 System.Reflection.BindingFlags.Public |
                 System.Reflection.BindingFlags.Instance |
                 System.Reflection.BindingFlags.IgnoreCase).FirstOrDefault();
@@ -48,12 +48,12 @@ public class SwaggerEnums : ISchemaFilter
                     // is either null or one of the enum's.
                     var referenceSchema = new OpenApiSchema
                     {
-                        OneOf = [new OpenApiSchema { Type = JsonSchemaType.Null }, schemaProperties.Value]
+                        OneOf = [new OpenApiSchema { Type = JsonSchemaType.Null }, schemaProperty.Value]
                     };
 
                     // Replacing the value of an existing key while enumerating the same dictionary
                     // may throw on some implementations.
-                    openApiSchema.Properties[schemaProperties.Key] = referenceSchema;
+                    openApiSchema.Properties[schemaProperty.Key] = referenceSchema;
                 }
             }
         }
